@@ -313,15 +313,11 @@ namespace DigitalSignatureWrapper
         public static InfoTokens DeserializeInfoTokens(JObject jInfotokens)
         {
             InfoTokens infotokens = new InfoTokens();
-            // The loop stops only once the object has no child values, and nothing in the body
-            // removes children, so any non-empty object never makes it false and Next walks the
-            // following siblings of the object itself rather than its members.
-            while (jInfotokens.HasValues)
+            // Each member of the object is one InfoToken; the cast throws when a member is not a
+            // JObject.
+            foreach (JProperty jmiembro in jInfotokens.Properties())
             {
-                // Next is the sibling after this object inside its parent, not a member of it; the
-                // cast throws when that sibling is not a JObject, and null is passed on once there
-                // is no sibling.
-                JObject jInfotoken = (JObject)jInfotokens.Next;
+                JObject jInfotoken = (JObject)jmiembro.Value;
                 infotokens.Add(DeserializeInfoToken(jInfotoken));
             }
             return infotokens;
@@ -434,7 +430,7 @@ namespace DigitalSignatureWrapper
         /// <returns>Token filtrado.</returns>
         public static JObject SeleccionTokenPorFiltro(JObject args)
         {
-            // A missing "ifiltros" key gives null here, and reading HasValues on it then throws.
+            // A missing "ifiltros" key gives null here, and reading its members then throws.
             InfoTokens infoTokens = DeserializeInfoTokens((JObject)args.SelectToken("ifiltros"));
             return SerializeResponse(gestp11.SeleccionTokenPorFiltro(infoTokens));
         }
@@ -486,9 +482,8 @@ namespace DigitalSignatureWrapper
 
             bool result = gestp11.ObtenerInfoToken(cadena);
 
-            // With the default "null" type the output always carries a null "valor", so the text
-            // the component writes into cadena is not returned to the caller.
-            return SerializeResponse(result, cadena);
+            // The text the component writes into cadena is returned as "valor".
+            return SerializeResponse(result, cadena, "string");
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace indratoken
     public partial class Gestp11
     {
         private readonly List<Filtro> filtros = new List<Filtro>();
-        private List<(X509Certificate2 cert, byte[] id, IObjectHandle objeto)> listado;
+        private List<(X509Certificate2 cert, byte[] id)> listado;
         private int posicion;
         private bool bloquearExtraer;
 
@@ -25,8 +25,8 @@ namespace indratoken
         private List<IObjectHandle> Buscar(CKO clase, params IObjectAttribute[] plantilla) => Buscar(plantilla.Append(A(CKA.CKA_CLASS, clase)).ToArray());
         private byte[] Leer(IObjectHandle objeto, CKA tipo) => Sesion().GetAttributeValue(objeto, new List<CKA> { tipo })[0].GetValueAsByteArray();
 
-        private List<(X509Certificate2 cert, byte[] id, IObjectHandle objeto)> Certificados() =>
-            Buscar(CKO.CKO_CERTIFICATE).Select(o => (X509CertificateLoader.LoadCertificate(Leer(o, CKA.CKA_VALUE)), Leer(o, CKA.CKA_ID) ?? new byte[0], o)).ToList();
+        private List<(X509Certificate2 cert, byte[] id)> Certificados() =>
+            Buscar(CKO.CKO_CERTIFICATE).Select(o => (X509CertificateLoader.LoadCertificate(Leer(o, CKA.CKA_VALUE)), Leer(o, CKA.CKA_ID) ?? new byte[0])).ToList();
 
         /// <summary>CKA_ID de la clave del token con ese módulo; si no la hay, el SHA-1 del módulo.</summary>
         private byte[] IdPorModulo(byte[] modulo)
@@ -204,7 +204,7 @@ namespace indratoken
         private bool Rellenar(certificado cert)
         {
             if (listado == null || posicion >= listado.Count) throw new ErrorGestp11(ERROR_NO_ENCONTRADO, "No hay más certificados");
-            var (c, id, _) = listado[posicion];
+            var (c, id) = listado[posicion];
             cert.set_asunto(c.Subject);
             cert.set_emisor(c.Issuer);
             cert.set_numeroserie(c.SerialNumber);

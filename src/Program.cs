@@ -56,7 +56,7 @@ namespace DigitalSignatureWrapper
             {
                 // The buffer size is the upper limit for a single request.
                 byte[] buffer = new byte[10240];
-                int read = stdin.Read(buffer, 0, 4);
+                int read = stdin.ReadAtLeast(buffer.AsSpan(0, 4), 4, false);
                 if (read != 4)
                 {
                     // Zero bytes on the header read means the browser closed the pipe. This is the
@@ -75,7 +75,7 @@ namespace DigitalSignatureWrapper
                 // Only lengths from 1 up to the 10240-byte buffer are accepted. Anything else
                 // throws, the request is dropped without any answer, and the loop waits for the
                 // next header.
-                if (length > 0 && length <= buffer.Length && stdin.Read(buffer, 0, length) == length)
+                if (length > 0 && length <= buffer.Length && stdin.ReadAtLeast(buffer.AsSpan(0, length), length, false) == length)
                     inMessage = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, length));
                 else
                     throw new Exception("La longitud recibida no coincide con la indicada");
@@ -84,7 +84,7 @@ namespace DigitalSignatureWrapper
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine("Control the exception!!!!", ex);
+                Console.Error.WriteLine("Control the exception!!!! {0}", ex);
                 return false;
             }
         }
@@ -154,12 +154,17 @@ namespace DigitalSignatureWrapper
                         // The name written to the log is taken from the executing method, so it
                         // reads CallMethod.
                         string cur_method = "DigitalSignatureWrapper.Program." + MethodBase.GetCurrentMethod().Name + "()";
-                        using (StreamWriter outputFile = new StreamWriter(@"D:\Logs\IxroraToken_log.txt", true))
+                        // When the log can't be opened, ObjetoFiltro is still answered.
+                        try
                         {
-                            outputFile.WriteLine("[" + DateTime.Now.ToString() + "][" + cur_method + "] - Llamada a la funcion ObjetoFiltro");
-                            outputFile.Flush();
-                            outputFile.Close();
+                            using (StreamWriter outputFile = new StreamWriter(@"D:\Logs\IxroraToken_log.txt", true))
+                            {
+                                outputFile.WriteLine("[" + DateTime.Now.ToString() + "][" + cur_method + "] - Llamada a la funcion ObjetoFiltro");
+                                outputFile.Flush();
+                                outputFile.Close();
+                            }
                         }
+                        catch (Exception) { }
                         return Wrapper.ObjetoFiltro();
                     case "ObjetoCertificado":
                         return Wrapper.ObjetoCertificado();

@@ -41,6 +41,8 @@ namespace DigitalSignatureWrapper.Tests
             proceso.BeginErrorReadLine();
         }
 
+        public string Carpeta => carpeta;
+
         public string Errores
         {
             get { lock (errores) return errores.ToString(); }

@@ -1,6 +1,8 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DigitalSignatureWrapper.Tests
@@ -19,6 +21,15 @@ namespace DigitalSignatureWrapper.Tests
             host.EnviarBytes(BitConverter.GetBytes(20000));
             host.EnviarBytes(Anfitrion.Trama("{\"id\":\"ñ\",\"op\":\"ObjetoValor\"}"));
             Assert.Equal("ñ", (string)host.Leer()["id"]);
+
+            // A request that arrives in several pieces is read whole.
+            byte[] trama = Anfitrion.Trama("{\"id\":\"trozos\",\"op\":\"ObjetoValor\"}");
+            host.EnviarBytes(trama[..2]);
+            Thread.Sleep(300);
+            host.EnviarBytes(trama[2..12]);
+            Thread.Sleep(300);
+            host.EnviarBytes(trama[12..]);
+            Assert.Equal("trozos", (string)host.Leer()["id"]);
             Assert.Equal(0, host.Terminar());
         }
 
@@ -78,6 +89,8 @@ namespace DigitalSignatureWrapper.Tests
         {
             using Anfitrion host = new Anfitrion();
             Assert.Equal(JValue.CreateNull(), host.Resultado("ObjetoValor")["valor"]);
+            // The ObjetoFiltro log can't be opened (its name is a folder), and the op still answers.
+            Directory.CreateDirectory(Path.Combine(host.Carpeta, @"D:\Logs\IxroraToken_log.txt"));
             Assert.Equal(0, (int)host.Resultado("ObjetoFiltro")["usodeclave"]);
             Assert.False((bool)host.Resultado("ObjetoFiltro")["notasunto"]);
             Assert.Equal(0, (int)host.Resultado("ObjetoCertificado")["usodeclave"]);

@@ -151,10 +151,9 @@ namespace DigitalSignatureWrapper
         {
             JObject jresult = new JObject();
             JObject joutParams = new JObject();
-            JObject jcert = SerializeResponse(cert);
             // Takes only the inner "result" object, so the certificate appears directly under the
             // given name and not wrapped a second time.
-            joutParams.Add(paramName, jcert["result"]);
+            joutParams.Add(paramName, SerializeResponse(cert)[RESULT_PARAM]);
 
             jresult.Add(Wrapper.RESULT_PARAM, res);
             jresult.Add(Wrapper.OUT_PARAMS, joutParams);
@@ -369,7 +368,7 @@ namespace DigitalSignatureWrapper
         {
             // A JSON string whose text is exactly "null" also counts as having no value, because
             // the check compares the token text, not its type.
-            return (jToken != null && !jToken.ToString().Equals("null")) ? true : false;
+            return jToken != null && !jToken.ToString().Equals("null");
         }
         #endregion
 
@@ -857,11 +856,9 @@ namespace DigitalSignatureWrapper
         /// <returns>valor</returns>
         public static JObject ObjetoValor()
         {
-            valor val = new valor();
             // Built locally instead of through gestp11, so the returned shape is always
             // {"result":{"valor":null}}.
-            JObject realVal = SerializeResponse(val, "null");
-            return realVal;
+            return SerializeResponse(new valor(), "null");
         }
 
         /// <summary>
@@ -870,9 +867,7 @@ namespace DigitalSignatureWrapper
         /// <returns>Filtro</returns>
         public static JObject ObjetoFiltro()
         {
-            // The explicit cast throws when the component returns something that is not a Filtro.
-            Filtro filtro = (Filtro)gestp11.ObjetoFiltro();
-            return SerializeResponse(filtro);
+            return SerializeResponse(gestp11.ObjetoFiltro());
         }
 
         /// <summary>
@@ -926,7 +921,7 @@ namespace DigitalSignatureWrapper
                 pkcs12 = (CheckValue(args.SelectToken("pkcs12"))) ? args.SelectToken("pkcs12").ToString() : String.Empty;
                 password = (CheckValue(args.SelectToken("password"))) ? args.SelectToken("password").ToString() : String.Empty;
                 // The int cast throws when "level" holds a value that cannot convert to int.
-                level = (CheckValue(args.SelectToken("level"))) ? (int)args.SelectToken("level") : (int)0;
+                level = (CheckValue(args.SelectToken("level"))) ? (int)args.SelectToken("level") : 0;
                 exportable = (CheckValue(args.SelectToken("exportable"))) ? Boolean.Parse(args.SelectToken("exportable").ToString()) : false;
                 importHasPkCertsOnly = (CheckValue(args.SelectToken("importHasPkCertsOnly"))) ? Boolean.Parse(args.SelectToken("importHasPkCertsOnly").ToString()) : false;
                 pkid = (CheckValue(args.SelectToken("pkid"))) ? args.SelectToken("pkid").ToString() : String.Empty;

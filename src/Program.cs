@@ -243,9 +243,7 @@ namespace DigitalSignatureWrapper
                 // The prefix counts UTF-8 bytes, not characters. For example, "ñ" adds 2 to the
                 // length, and this value must match the bytes written next.
                 stdout.Write(BitConverter.GetBytes(length), 0, 4);
-                // The payload is serialized again here. Its byte count equals length only because
-                // serializing the same object gives the same text both times.
-                stdout.Write(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(returnMessage)), 0, length);
+                stdout.Write(bytes, 0, length);
             }
             catch (Exception ex)
             {
